@@ -1,0 +1,15 @@
+// Stand-in for Unity's UnityEvent with runtime listeners.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events;
+
+public delegate void UnityAction();
+
+[Serializable]
+public class UnityEvent
+{
+    private readonly List<UnityAction> listeners = new();
+    public void AddListener(UnityAction call) => listeners.Add(call);
+    public void Invoke() { foreach (UnityAction a in listeners.ToArray()) a(); }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using Photon.Pun;
+using REPOLib.Modules;
+using UnityEngine;
+using UnityEngine.Localization.Settings;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Matriochka.Tests;
+
+// the host: the game boots once with the plug-in loaded as BepInEx does; each test starts on a fresh scene
+internal static class World
+{
+    internal static readonly StringWriter Log = new();
+
+    static World()
+    {
+        Directory.CreateDirectory(Path.Combine("BepInEx", "config"));
+        File.WriteAllText(Path.Combine("BepInEx", "config", Plugin.GUID + ".cfg"), "[Sizes]\nLargeHealth = 250\n");
+        Console.SetOut(Log);
+        var game = new GameObject("Game");
+        UnityEngine.Object.DontDestroyOnLoad(game);
+        game.AddComponent<EnemyDirector>();
+        game.AddComponent<Plugin>();
+    }
+
+    /// <summary>A fresh single-player scene with default settings, and a generated level unless told otherwise.</summary>
+    internal static LevelGenerator Fresh(bool level = true)
+    {
+        Engine.LoadScene();
+        GameManager.gameMode = 0;
+        PhotonNetwork.MasterClient = PhotonNetwork.LocalPlayer;
+        LocalizationSettings.SelectedLocale = null;
+        Plugin.CfgSpawnChance.Value = 0;
+        Plugin.CfgPoolWeight.Value = 100;
+        Plugin.CfgDebugSpawn.Value = false;
+        Plugin.CfgWindUp.Value = true;
+        Plugin.CfgOneHand.Value = true;
+        Lang.Cfg.Value = "Auto";
+        // one frame without a level, so the plug-in forgets the last one
+        Engine.Step();
+        Log.GetStringBuilder().Clear();
+        Sound.Played.Clear();
+        PhotonView.Sent.Clear();
+        if (!level) return null;
+        LevelGenerator generator = LevelGenerator.Lay();
+        generator.Generate();
+        return generator;
+    }
+
+    /// <summary>A doll spawned at a point as the plug-in spawns one, run until it hunts.</summary>
+    internal static MatAI Doll(Vector3 at)
+    {
+        MatAI.SkipTeleportUntil = Time.time + 5f;
+        EnemyParent parent = Enemies.SpawnEnemy(Plugin.Setup, at, Quaternion.identity, false)[0];
+        Engine.Run(2.1f);
+        return parent.GetComponentInChildren<MatAI>(true);
+    }
+
+    internal static Transform Body(MatAI doll) => doll.transform.parent.Find("Rigidbody");
+    internal static string Logged => Log.ToString();
+}
