@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Photon.Pun;
 using REPOLib.Modules;
 using UnityEngine;
@@ -39,6 +40,7 @@ internal static class World
         Plugin.CfgWindUp.Value = true;
         Plugin.CfgOneHand.Value = true;
         Lang.Cfg.Value = "Auto";
+        Plugin.CfgSearch.Value = 6f;
         // one frame without a level, so the plug-in forgets the last one
         Engine.Step();
         Log.GetStringBuilder().Clear();
@@ -61,4 +63,24 @@ internal static class World
 
     internal static Transform Body(MatAI doll) => doll.transform.parent.Find("Rigidbody");
     internal static string Logged => Log.ToString();
+    internal static PlayerAvatar Target(MatAI doll) => (PlayerAvatar)typeof(MatAI).GetField("targetPlayer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(doll);
+
+    /// <summary>Frames until the condition holds, at most <paramref name="seconds"/>.</summary>
+    internal static bool RunUntil(Func<bool> done, float seconds)
+    {
+        for (float t = 0f; t < seconds; t += 0.02f)
+        {
+            if (done()) return true;
+            Engine.Step();
+        }
+        return done();
+    }
+
+    internal static GameObject Box(string name, Vector3 center, Vector3 size)
+    {
+        var go = new GameObject(name);
+        go.transform.position = center;
+        go.AddComponent<BoxCollider>().size = size;
+        return go;
+    }
 }
