@@ -82,7 +82,7 @@ public class HuntTests
         World.Fresh();
         Plugin.CfgSearch.Value = 0f;
         player = PlayerAvatar.instance;
-        doll = World.Doll(new Vector3(0f, 0f, -5f));
+        doll = World.Doll(new Vector3(0f, 0f, -10f));
         Engine.Run(0.5f);
         player.transform.position = new Vector3(28f, 0f, -25f);
         Engine.Run(3.8f);

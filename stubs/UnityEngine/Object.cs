@@ -120,6 +120,16 @@ public class Object
         return v;
     }
 
+    public static T[] FindObjectsOfType<T>() where T : Object
+    {
+        var found = new List<T>();
+        foreach (GameObject go in GameObject.all)
+            if (go.activeInHierarchy)
+                foreach (Component c in go.components)
+                    if (c is T t) found.Add(t);
+        return found.ToArray();
+    }
+
     public static void Destroy(Object obj) => Engine.destroyQueue.Add(obj);
 
     public static void DestroyImmediate(Object obj) => Engine.Remove(obj);
