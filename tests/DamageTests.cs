@@ -16,9 +16,7 @@ public class DamageTests
     private static (MatAI main, MatAI child) Split()
     {
         PlayerAvatar.instance.isDisabled = true;
-        MatAI doll = World.Doll(new Vector3(0f, 0f, 0f));
-        doll.GetComponent<EnemyHealth>().Hurt(130, Vector3.back);
-        Engine.Run(1.2f);
+        MatAI doll = World.Sized(new Vector3(0f, 0f, 0f), 1);
         return (doll, Dolls().Single(d => d != doll));
     }
 
@@ -66,9 +64,8 @@ public class DamageTests
         Assert.Empty(Dolls());
 
         World.Fresh();
-        (MatAI medium, _) = Split();
-        medium.GetComponent<EnemyHealth>().Hurt(60, Vector3.back);
-        Engine.Run(1.2f);
+        PlayerAvatar.instance.isDisabled = true;
+        MatAI medium = World.Sized(new Vector3(0f, 0f, 0f), 2);
         Assert.Equal(2, medium.size);
         EnemyHealth small = medium.GetComponent<EnemyHealth>();
         small.Hurt(small.healthCurrent - 1, Vector3.back);

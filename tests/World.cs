@@ -61,9 +61,23 @@ internal static class World
         return parent.GetComponentInChildren<MatAI>(true);
     }
 
+    /// <summary>A doll split from large down to <paramref name="size"/>.</summary>
+    internal static MatAI Sized(Vector3 at, int size)
+    {
+        MatAI doll = Doll(at);
+        for (int i = 0; i < size; i++)
+        {
+            EnemyHealth health = doll.GetComponent<EnemyHealth>();
+            health.Hurt(health.healthCurrent - health.health / 4, Vector3.back);
+            Engine.Run(1.2f);
+        }
+        return doll;
+    }
+
     internal static Transform Body(MatAI doll) => doll.transform.parent.Find("Rigidbody");
     internal static string Logged => Log.ToString();
-    internal static PlayerAvatar Target(MatAI doll) => (PlayerAvatar)typeof(MatAI).GetField("targetPlayer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(doll);
+    internal static PlayerAvatar Target(MatAI doll) => Field<PlayerAvatar>(doll, "targetPlayer");
+    internal static T Field<T>(MatAI doll, string name) => (T)typeof(MatAI).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(doll);
 
     /// <summary>Frames until the condition holds, at most <paramref name="seconds"/>.</summary>
     internal static bool RunUntil(Func<bool> done, float seconds)

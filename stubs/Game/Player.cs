@@ -100,6 +100,17 @@ public class PhysGrabObject : MonoBehaviour
 
 public class PhysGrabObjectImpactDetector : MonoBehaviour
 {
+    /// <summary>Host side: the object, held, is slammed (0 light, 1 medium, 2 heavy); an enemy that
+    /// is hurt by impacts takes its damage for that strength.</summary>
+    public void Slam(int strength)
+    {
+        EnemyRigidbody body = GetComponent<EnemyRigidbody>();
+        EnemyHealth h = body ? body.enemy.Health : null;
+        if (h && h.impactHurt && GetComponent<PhysGrabObject>().playerGrabbing.Count > 0)
+            h.Hurt(strength == 0 ? h.impactLightDamage : strength == 1 ? h.impactMediumDamage : h.impactHeavyDamage, Vector3.down);
+    }
+
+
     // a light break takes a little of a valuable's value
     public void BreakLight(Vector3 contactPoint, bool loseValue)
     {
