@@ -13,6 +13,7 @@ public class ItemLangTests
     public void SmallDollsBiteTheNearestValuableInRange()
     {
         World.Fresh();
+        Plugin.CfgWindUp.Value = false;
         PlayerAvatar.instance.isDisabled = true;
         foreach (ValuableObject v in ValuableDirector.instance.valuableList) v.gameObject.SetActive(false);
         ValuableObject near = ValuableObject.Create("Near", new Vector3(3f, 0.2f, 0f), 1f);
@@ -25,7 +26,8 @@ public class ItemLangTests
 
         // a valuable it cannot reach in 6 s is left for 15 s
         near.transform.position = new Vector3(0f, 3f, 0f);
-        Assert.True(World.RunUntil(() => Item(doll) == far.physGrabObject, 6.5f));
+        Assert.False(World.RunUntil(() => Item(doll) == far.physGrabObject, 5.8f));
+        Assert.True(World.RunUntil(() => Item(doll) == far.physGrabObject, 0.5f));
         far.gameObject.SetActive(false);
         Engine.Run(13.5f);
         Assert.Null(Item(doll));
@@ -36,6 +38,7 @@ public class ItemLangTests
     public void LargerDollsAndFarValuablesAreLeftAlone()
     {
         World.Fresh();
+        Plugin.CfgWindUp.Value = false;
         PlayerAvatar.instance.isDisabled = true;
         foreach (ValuableObject v in ValuableDirector.instance.valuableList) v.gameObject.SetActive(false);
         ValuableObject near = ValuableObject.Create("Near", new Vector3(1f, 0.2f, 0f), 1f);
@@ -43,7 +46,7 @@ public class ItemLangTests
         Assert.Null(Item(doll));
         Assert.Equal(1000f, near.dollarValueCurrent);
 
-        near.transform.position = new Vector3(0f, 0.2f, 16f);
+        near.transform.position = new Vector3(0f, 16f, 0f);
         doll.GetComponent<EnemyHealth>().Hurt(60, Vector3.back);
         Engine.Run(1.5f);
         Assert.Equal(2, doll.size);
