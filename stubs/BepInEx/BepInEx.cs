@@ -20,7 +20,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        [Flags] public enum DependencyFlags { HardDependency = 1 }
         public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 

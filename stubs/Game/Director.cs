@@ -62,7 +62,7 @@ public class EnemyDirector : MonoBehaviour
 
 public class EnemySetup : ScriptableObject
 {
-    public enum Status { Enabled, Disabled }
+    public enum Status { Enabled }
     public Status status;
     public List<PrefabRef> spawnObjects = new();
     public bool levelsCompletedCondition;

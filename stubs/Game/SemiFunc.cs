@@ -35,7 +35,7 @@ public static class GameManager
 
 public class AudioManager
 {
-    public enum AudioType { Default, Ambient, Music }
+    public enum AudioType { Default }
 }
 
 [Serializable]

@@ -7,7 +7,7 @@ namespace UnityEngine;
 public enum TextureFormat { RGBA32 = 4 }
 public enum TextureWrapMode { Repeat, Clamp }
 public enum FilterMode { Point, Bilinear, Trilinear }
-[Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2 }
+[Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1 }
 
 public class Mesh : Object
 {

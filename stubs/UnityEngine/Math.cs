@@ -62,7 +62,7 @@ public struct Quaternion
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Quaternion identity => new(0, 0, 0, 1);
 
-    public static Quaternion AngleAxis(float degrees, Vector3 axis)
+    private static Quaternion AngleAxis(float degrees, Vector3 axis)
     {
         float h = degrees * Mathf.Deg2Rad * 0.5f;
         Vector3 a = axis.normalized * MathF.Sin(h);
@@ -180,8 +180,7 @@ public struct Color
 
 public static class Random
 {
-    private static System.Random rng = new(1);
-    public static void InitState(int seed) => rng = new System.Random(seed);
+    private static readonly System.Random rng = new(1);
     public static float value => (float)rng.NextDouble();
     public static float Range(float min, float max) => min + (max - min) * value;
     public static int Range(int min, int max) => max > min ? rng.Next(min, max) : min;

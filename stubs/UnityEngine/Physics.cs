@@ -28,8 +28,6 @@ public struct LayerMask
 public struct RaycastHit
 {
     public Collider collider;
-    public float distance;
-    public Vector3 point;
 }
 
 public class Collision
@@ -117,7 +115,7 @@ public static class Physics
             foreach (Component c in go.components)
                 if (c is Collider col && col.enabled && !(col.isTrigger && triggers == QueryTriggerInteraction.Ignore)
                     && Enter(o, dir, col.Box(), out float t) && t <= length)
-                    hits.Add(new RaycastHit { collider = col, distance = t, point = o + dir * t });
+                    hits.Add(new RaycastHit { collider = col });
         }
         return hits;
     }
