@@ -38,13 +38,13 @@ public class LoadTests
         Assert.NotNull(Sounds.Laugh.Sounds[1]);
         Assert.Same(Sounds.Stun, Resources.Load<GameObject>("Enemies/Enemy - Beamer").GetComponentInChildren<EnemyBeamerAnim>(true).soundStunIntro);
 
-        // LargeHealth = 250 comes from the cfg file, the tier from DifficultyTier's default 2
+        // from the cfg file: LargeHealth = 250, and DifficultyTier = 7 kept to its highest, 3
         Assert.Equal(250, controller.GetComponent<EnemyHealth>().health);
         EnemyParent parent = prefab.GetComponent<EnemyParent>();
-        Assert.Equal(EnemyParent.Difficulty.Difficulty2, parent.difficulty);
+        Assert.Equal(EnemyParent.Difficulty.Difficulty3, parent.difficulty);
         Assert.Equal(240f, parent.SpawnedTimeMin);
 
-        EnemySetup setup = EnemyDirector.instance.enemiesDifficulty2.Find(s => s.name == "Enemy - Matriochka");
+        EnemySetup setup = EnemyDirector.instance.enemiesDifficulty3.Find(s => s.name == "Enemy - Matriochka");
         Assert.Same(Plugin.Setup, setup);
         Assert.Equal(100f, setup.rarityPreset.chance);
         Assert.Same(prefab, setup.spawnObjects[0].Prefab);

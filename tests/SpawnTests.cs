@@ -21,8 +21,8 @@ public class SpawnTests
             director.AmountSetup();
             if (director.enemyList.Contains(Plugin.Setup)) drawn++;
         }
-        // one of three equal weights in its tier
-        Assert.InRange(drawn, 150, 250);
+        // one of two equal weights in its tier
+        Assert.InRange(drawn, 250, 350);
 
         Plugin.CfgPoolWeight.Value = 0;
         try
@@ -36,7 +36,7 @@ public class SpawnTests
         }
         finally
         {
-            director.enemiesDifficulty2.Add(Plugin.Setup);
+            director.enemiesDifficulty3.Add(Plugin.Setup);
         }
     }
 

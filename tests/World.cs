@@ -19,7 +19,7 @@ internal static class World
     static World()
     {
         Directory.CreateDirectory(Path.Combine("BepInEx", "config"));
-        File.WriteAllText(Path.Combine("BepInEx", "config", Plugin.GUID + ".cfg"), "[Sizes]\nLargeHealth = 250\n");
+        File.WriteAllText(Path.Combine("BepInEx", "config", Plugin.GUID + ".cfg"), "[Spawn]\nDifficultyTier = 7\n\n[Sizes]\nLargeHealth = 250\n");
         Console.SetOut(Log);
         var game = new GameObject("Game");
         UnityEngine.Object.DontDestroyOnLoad(game);

@@ -31,13 +31,8 @@ public class Object
     public override bool Equals(object o) => o is Object u ? this == u : o is null && !Alive(this);
     public override int GetHashCode() => id;
 
-    public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-    {
-        T copy = Instantiate(original, null, position, rotation);
-        return copy;
-    }
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+        Instantiate(original, null, position, rotation);
 
     public static T Instantiate<T>(T original, Transform parent) where T : Object
     {
