@@ -19,7 +19,9 @@ public class NetworkTests
         PlayerAvatar player = PlayerAvatar.instance;
         MatAI doll = World.Doll(new Vector3(0f, 0f, -22f));
         Assert.Equal(new object[] { 0, false, false, 0 }, Sent("MatSizeRPC", RpcTarget.Others));
-        Assert.Equal(new object[] { (int)MatAI.State.Hunt, player.photonView.ViewID, 1f }, Sent("MatStateRPC", RpcTarget.Others).Select((a, i) => i == 2 ? 1f : a));
+        object[] state = Sent("MatStateRPC", RpcTarget.Others);
+        Assert.Equal(((int)MatAI.State.Hunt, player.photonView.ViewID), ((int)state[0], (int)state[1]));
+        Assert.InRange((float)state[2], 0.99f, 1f);
 
         Assert.True(World.RunUntil(() => Sent("MatBonkRPC", RpcTarget.All) != null, 5f));
         Assert.Contains(Sounds.Bonk, Sound.Played);
