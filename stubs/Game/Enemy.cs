@@ -130,7 +130,7 @@ public class EnemyRigidbody : MonoBehaviour
 // walks the controller straight toward its destination
 public class EnemyNavMeshAgent : MonoBehaviour
 {
-    public float DefaultSpeed = 2f;
+    private const float DefaultSpeed = 2f;
     public Vector3 AgentVelocity;
     private Vector3 destination;
     private bool moving;

@@ -65,7 +65,7 @@ public class PlayerTumble : MonoBehaviour
 public class PhysGrabber : MonoBehaviour
 {
     public Vector3 localGrabPosition;
-    public PhysGrabObject grabbedPhysGrabObject;
+    private PhysGrabObject grabbedPhysGrabObject;
 
     /// <summary>Host side: grabs <paramref name="target"/> at the world point <paramref name="point"/>.</summary>
     public void Grab(PhysGrabObject target, Vector3 point)
