@@ -16,6 +16,8 @@ public class ItemLangTests
         Plugin.CfgWindUp.Value = false;
         PlayerAvatar.instance.isDisabled = true;
         foreach (ValuableObject v in ValuableDirector.instance.valuableList) v.gameObject.SetActive(false);
+        // no level points to wander to, so its valuables stay within reach
+        LevelGenerator.Instance.LevelPathPoints.Clear();
         ValuableObject near = ValuableObject.Create("Near", new Vector3(3f, 0.2f, 0f), 1f);
         ValuableObject far = ValuableObject.Create("Far", new Vector3(-6f, 0.2f, 0f), 1f);
         MatAI doll = World.Sized(new Vector3(0f, 0f, 0f), 2);

@@ -14,7 +14,7 @@ public class WindTests
         PlayerAvatar.instance.isDisabled = true;
         MatAI doll = World.Doll(new Vector3(0f, 0f, 0f));
         Engine.Run(14f);
-        Assert.InRange(Speed(doll), 1.45f, 1.5f);
+        Assert.Equal(Plugin.CfgSpeed[0].Value, Speed(doll), 0.001f);
         float slowest = 9f;
         Assert.True(World.RunUntil(() =>
         {

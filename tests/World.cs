@@ -31,6 +31,8 @@ internal static class World
     internal static LevelGenerator Fresh(bool level = true)
     {
         Engine.LoadScene();
+        UnityEngine.Random.InitState(1);
+        EnemyDirector.instance.enemyList.Clear();
         GameManager.gameMode = 0;
         PhotonNetwork.MasterClient = PhotonNetwork.LocalPlayer;
         LocalizationSettings.SelectedLocale = null;

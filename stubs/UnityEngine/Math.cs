@@ -180,7 +180,8 @@ public struct Color
 
 public static class Random
 {
-    private static readonly System.Random rng = new(1);
+    private static System.Random rng = new(1);
+    public static void InitState(int seed) => rng = new System.Random(seed);
     public static float value => (float)rng.NextDouble();
     public static float Range(float min, float max) => min + (max - min) * value;
     public static int Range(int min, int max) => max > min ? rng.Next(min, max) : min;
