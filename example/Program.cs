@@ -14,6 +14,8 @@ for (int n = 1; n <= 3; n++)
 {
     Console.WriteLine($"--- Level {n}");
     Engine.LoadScene();
+    // a new level takes frames to generate
+    Engine.Step();
     LevelGenerator level = LevelGenerator.Lay();
     EnemyDirector.instance.AmountSetup();
     level.Generate();

@@ -216,9 +216,11 @@ public class HuntTests
         Rigidbody rb = World.Body(doll).GetComponent<Rigidbody>();
         enemy.Grounded.grounded = false;
         rb.transform.rotation = Quaternion.Euler(30f, 0f, 0f);
+        Vector3 at = doll.transform.position;
         enemy.Stun(0.5f);
         Engine.Run(0.3f);
         Assert.Equal(MatAI.State.Stunned, doll.state);
+        Assert.Equal(at, doll.transform.position);
         Assert.Contains(Sounds.Stun, Sound.Played);
         Assert.Equal(Vector3.zero, rb.angularVelocity);
         Engine.Run(0.3f);

@@ -88,9 +88,13 @@ public class SpawnTests
     {
         World.Fresh();
         Plugin.CfgDebugSpawn.Value = true;
+        Plugin.CfgDebugSpawnKey.Value = KeyCode.F8;
         Transform player = PlayerAvatar.instance.transform;
         Engine.Run(1f);
         Input.Press(KeyCode.F7);
+        Engine.Step();
+        Assert.Null(MatAI.Existing());
+        Input.Press(KeyCode.F8);
         Engine.Step();
         Assert.Contains("[Debug] Matriochka spawned at (0.00, 0.20, -21.00)", World.Logged);
         MatAI doll = MatAI.Existing();
@@ -99,7 +103,7 @@ public class SpawnTests
         Engine.Run(1.5f);
         player.position = new Vector3(10f, 0f, 0f);
         player.rotation = Quaternion.Euler(0f, 90f, 0f);
-        Input.Press(KeyCode.F7);
+        Input.Press(KeyCode.F8);
         Engine.Step();
         Assert.Contains("[Debug] Matriochka brought to (14.00, 0.20, 0.00)", World.Logged);
         Assert.Single(MatAI.All);

@@ -39,6 +39,7 @@ internal static class World
         Plugin.CfgSpawnChance.Value = 0;
         Plugin.CfgPoolWeight.Value = 100;
         Plugin.CfgDebugSpawn.Value = false;
+        Plugin.CfgDebugSpawnKey.Value = KeyCode.F7;
         Plugin.CfgWindUp.Value = true;
         Plugin.CfgOneHand.Value = true;
         Lang.Cfg.Value = "Auto";

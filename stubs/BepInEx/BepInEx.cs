@@ -54,7 +54,7 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    // reads "[Section]" and "Key = Value" lines; entries that are absent keep their defaults
+    // reads "[Section]" and "Key = Value" lines; entries that are absent or unreadable keep their defaults
     public class ConfigFile
     {
         private readonly Dictionary<(string, string), string> values = new();
@@ -80,7 +80,7 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(defaultValue, configDescription);
             if (values.TryGetValue((section, key), out string text))
                 try { entry.Value = (T)(typeof(T).IsEnum ? Enum.Parse(typeof(T), text, true) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
-                catch (FormatException) { }
+                catch (Exception e) { new ManualLogSource("BepInEx").LogWarning($"[{section}] {key} = {text} kept its default: {e.Message}"); }
             return entry;
         }
     }

@@ -127,7 +127,7 @@ public class EnemyRigidbody : MonoBehaviour
     }
 }
 
-// walks the controller straight toward its destination
+// walks the controller straight toward its destination; a stun holds it
 public class EnemyNavMeshAgent : MonoBehaviour
 {
     private const float DefaultSpeed = 2f;
@@ -145,7 +145,7 @@ public class EnemyNavMeshAgent : MonoBehaviour
         float dt = Time.deltaTime;
         overrideTimer -= dt;
         AgentVelocity = Vector3.zero;
-        if ((stopTimer -= dt) > 0f || !moving) return;
+        if ((stopTimer -= dt) > 0f || !moving || GetComponent<Enemy>().IsStunned()) return;
         Vector3 to = destination - transform.position;
         to.y = 0f;
         float step = (overrideTimer > 0f ? speed : DefaultSpeed) * dt;
