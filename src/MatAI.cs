@@ -51,6 +51,7 @@ namespace Matriochka
         GrabForce bigGrabForce;
         float bigGrabTime;
         int[] bigImpact;
+        bool bigImpactHurt;
         static GrabForce oneHand;
         internal bool initialDespawnSeen;
 
@@ -139,11 +140,12 @@ namespace Matriochka
             // This is a provisional family id. OnSpawn replaces it for main dolls, and children
             // take their parent's id through InitAsChild.
             familyId = photonView ? photonView.ViewID * 100 : GetInstanceID();
-            // The prefab's reward flag, grab force, grab time and impact damages are captured
+            // The prefab's reward flag, grab force, grab time and impact settings are captured
             // before the first ApplySize, because size 0 restores exactly these values.
             if (health) baseSpawnValuable = health.spawnValuable;
             if (erb) { bigGrabForce = erb.grabForceNeeded; bigGrabTime = erb.grabTimeNeeded; }
             if (health) bigImpact = new[] { health.impactLightDamage, health.impactMediumDamage, health.impactHeavyDamage };
+            if (health) bigImpactHurt = health.impactHurt;
             All.Add(this);
 
             // This must come after the captures above. ApplyHandling reads bigGrabForce and
@@ -228,7 +230,7 @@ namespace Matriochka
                 health.impactLightDamage = d < 0 ? bigImpact[0] : Mathf.RoundToInt(d * 0.5f);
                 health.impactMediumDamage = d < 0 ? bigImpact[1] : d;
                 health.impactHeavyDamage = d < 0 ? bigImpact[2] : Mathf.RoundToInt(d * 1.6f);
-                if (light) health.impactHurt = true;
+                health.impactHurt = light || bigImpactHurt;
             }
         }
 
@@ -239,7 +241,8 @@ namespace Matriochka
         void Update()
         {
             if (!ready) return;
-            if (Master) MasterLogic(Time.deltaTime);
+            // A dead child stays a moment before it is removed, and does nothing meanwhile.
+            if (Master && (!health || !health.dead)) MasterLogic(Time.deltaTime);
         }
 
         void LateUpdate()

@@ -102,6 +102,17 @@ public class DamageTests
         Assert.InRange(top.transform.position.y, 0f, 0.2f);
         Engine.Run(7f);
         Assert.Empty(Shells());
+
+        // a child killed first drops nothing and, dead, no longer hits the player it was swinging at
+        World.Fresh();
+        (main, child) = Split();
+        main.GetComponent<Enemy>().Stun(3f);
+        PlayerAvatar.instance.isDisabled = false;
+        PlayerAvatar.instance.transform.position = World.Body(child).position + Vector3.right;
+        Assert.True(World.RunUntil(() => child.state == MatAI.State.Attack, 2f));
+        child.GetComponent<EnemyHealth>().Hurt(999, Vector3.back);
+        Engine.Run(0.95f);
+        Assert.Equal((0, 100), (Orbs().Length, PlayerAvatar.instance.playerHealth.health));
     }
 
     [Fact]

@@ -106,6 +106,10 @@ public class WindTests
             Assert.Equal(999 - d / 2 - d - Mathf.RoundToInt(d * 1.6f), h.healthCurrent);
             h.healthCurrent = h.health;
         }
+        // killed small and spawned again, it is the large doll that impacts do not hurt
+        health.Hurt(health.healthCurrent, Vector3.back);
+        doll.GetComponentInParent<EnemyParent>().Spawn();
+        Assert.Equal((0, false), (doll.size, health.impactHurt));
 
         World.Fresh();
         Plugin.CfgOneHand.Value = false;
