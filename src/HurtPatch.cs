@@ -1,10 +1,7 @@
 using System.Collections;
-using System.Collections.Generic;
 using HarmonyLib;
 using Photon.Pun;
-using REPOLib.Modules;
 using UnityEngine;
-using UnityEngine.AI;
 
 namespace Matriochka;
 
