@@ -27,7 +27,7 @@ namespace Matriochka
         EnemyRigidbody erb;
         CapsuleCollider capsule;
         Transform visuals, model, particles;
-        readonly Dictionary<string, Transform> J = new Dictionary<string, Transform>();
+        readonly Dictionary<string, Transform> parts = new Dictionary<string, Transform>();
         readonly Dictionary<string, Vector3> restPos = new Dictionary<string, Vector3>();
         Renderer[] faces = new Renderer[3];
         bool ready;
@@ -112,14 +112,14 @@ namespace Matriochka
                 foreach (Transform tr in model.GetComponentsInChildren<Transform>(true))
                     if (Array.IndexOf(ModelLayout.Parts, tr.name) >= 0)
                     {
-                        J[tr.name] = tr;
+                        parts[tr.name] = tr;
                         restPos[tr.name] = tr.localPosition;
                     }
 
             for (int i = 0; i < 3; i++)
-                if (J.TryGetValue("face" + i, out Transform f)) faces[i] = f.GetComponent<Renderer>();
+                if (parts.TryGetValue("face" + i, out Transform f)) faces[i] = f.GetComponent<Renderer>();
 
-            if (J.TryGetValue("key", out Transform key)) key.localScale = Vector3.one * 1.7f;
+            if (parts.TryGetValue("key", out Transform key)) key.localScale = Vector3.one * 1.7f;
 
             MatImpact imp = erb.GetComponent<MatImpact>();
             if (imp) imp.ai = this;
@@ -133,9 +133,9 @@ namespace Matriochka
                 health.onDeath.AddListener(OnDeath);
             }
 
-            // Animate indexes J["top"] and J["key"] without checking, and every per-frame method
-            // returns early while ready is false.
-            ready = model && erb && capsule && J.ContainsKey("top") && J.ContainsKey("key") && faces[2];
+            // Animate indexes parts["top"] and parts["key"] without checking, and every per-frame
+            // method returns early while ready is false.
+            ready = model && erb && capsule && parts.ContainsKey("top") && parts.ContainsKey("key") && faces[2];
             if (!ready) Plugin.Log.LogError("MatAI: hierarchy incomplete, behaviour disabled.");
             // This is a provisional family id. OnSpawn replaces it for main dolls, and children
             // take their parent's id through InitAsChild.
@@ -460,7 +460,7 @@ namespace Matriochka
             // After a break-free the key cannot be grabbed until the cooldown ends, and a stunned
             // doll ignores the key.
             if (Time.time < keyIgnoreUntil || enemy.IsStunned() || !erb.physGrabObject
-                || !J.TryGetValue("key", out Transform key)) return false;
+                || !parts.TryGetValue("key", out Transform key)) return false;
             PhysGrabObject pg = erb.physGrabObject;
             // Example: h = 1 gives a 0.32 m grab radius around the key.
             float radius = 0.12f + 0.2f * H;                 // covers the key's drawn size at any shell size
@@ -746,8 +746,8 @@ namespace Matriochka
             int old = size, s = size + 1;
             Vector3 pos = erb.transform.position;
             // The child is placed to the body's right, and the parent is pushed the opposite way
-            // at 692.
-            Vector3 fwd = Flat(erb.transform.right).normalized;
+            // at the end.
+            Vector3 side = Flat(erb.transform.right).normalized;
             // The size is changed before the RPC, and the shells use the old size and position.
             ApplySize(s);
             FullSpring();
@@ -758,7 +758,7 @@ namespace Matriochka
             float oldH = Plugin.Heights[old];
             Vector3 body = pos + Vector3.down * 0.5f;
             // Example: oldH = 1 puts the child 0.6 m to the side of the feet.
-            Vector3 at = body + fwd * (0.3f * oldH + 0.3f);
+            Vector3 at = body + side * (0.3f * oldH + 0.3f);
             // The point is snapped to the navmesh within 1.5 m, or falls back to the parent's
             // feet.
             if (NavMesh.SamplePosition(at, out NavMeshHit hit, 1.5f, NavMesh.AllAreas)) at = hit.position;
@@ -788,7 +788,7 @@ namespace Matriochka
                 Plugin.Log.LogError("[Matriochka] Child spawn failed: " + e);
             }
 
-            if (erb.rb) erb.rb.AddForce(-fwd * 2.5f + Vector3.up * 1.5f, ForceMode.VelocityChange);
+            if (erb.rb) erb.rb.AddForce(-side * 2.5f + Vector3.up * 1.5f, ForceMode.VelocityChange);
             SetState(State.Hunt);
         }
 
@@ -1191,10 +1191,10 @@ namespace Matriochka
             pitch = Damp(pitch, targetPitch, 14f, dt);
             model.localRotation = Quaternion.Euler(pitch, 0, roll);
             model.localPosition = new Vector3(0, -0.5f + bob + z, 0);
-            Transform top = J["top"];
+            Transform top = parts["top"];
             top.localPosition = restPos["top"] + new Vector3(0, y, 0);
             top.localRotation = Quaternion.Euler(tilt, 0, 0);
-            J["key"].localRotation = Quaternion.Euler(0, 0, keyAngle);
+            parts["key"].localRotation = Quaternion.Euler(0, 0, keyAngle);
         }
 
         /// The rear winding key. Held with spring left, it spins backwards fast and ticks quickly;
@@ -1203,14 +1203,14 @@ namespace Matriochka
         /// the spring nears empty.
         void KeyAnimate(float dist, float h, float dt, Vector3 p)
         {
-            float rate = 0f, pitch = 1f;
+            float rate = 0f, tickPitch = 1f;
             // The key spins backwards only while some spring is left, and otherwise it twitches.
-            if (keyHeld && wind > 0.001f) { keyAngle -= 900f * dt; rate = 0.06f; pitch = 0.8f; }
+            if (keyHeld && wind > 0.001f) { keyAngle -= 900f * dt; rate = 0.06f; tickPitch = 0.8f; }
             else if (keyHeld)            // caught and helpless: twitching at a steady nervous rate
             {
                 keyAngle += 9f * Mathf.Sin(Time.time * 40f) * dt * 40f;
                 rate = 0.35f;
-                pitch = 0.7f;
+                tickPitch = 0.7f;
             }
             else if (state == State.RunDown)
             {
@@ -1221,7 +1221,7 @@ namespace Matriochka
             if (rate > 0f && (tickTimer -= dt) <= 0f)
             {
                 tickTimer = rate;
-                Sounds.Play(Sounds.Tick, p, 0.35f + 0.1f * (2 - size), pitch * (1f + 0.3f * size));
+                Sounds.Play(Sounds.Tick, p, 0.35f + 0.1f * (2 - size), tickPitch * (1f + 0.3f * size));
             }
         }
     }
