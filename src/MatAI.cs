@@ -199,10 +199,10 @@ namespace Matriochka
                 capsule.height = h;
                 // The capsule's bottom always sits at -0.5, the body's feet, whatever the height.
                 // For h = 1 it spans -0.5 to 0.5 with radius 0.26.
-                capsule.center = new Vector3(0, -0.5f + h * 0.5f, 0);
+                capsule.center = new Vector3(0, -PrefabBuilder.RigidbodyHeight + h * 0.5f, 0);
             }
             // The centre of mass is at 0.32 h above the feet, below the capsule's middle at 0.5 h.
-            if (erb && erb.rb) erb.rb.centerOfMass = new Vector3(0, -0.5f + h * 0.32f, 0);
+            if (erb && erb.rb) erb.rb.centerOfMass = new Vector3(0, -PrefabBuilder.RigidbodyHeight + h * 0.32f, 0);
             for (int i = 0; i < 3; i++) if (faces[i]) faces[i].enabled = i == size;
 
             ApplyHandling();
@@ -327,7 +327,7 @@ namespace Matriochka
                         GoTo(targetItem.midPoint, dt);
                         // The distance is measured from the capsule centre. Example: h = 1 gives a
                         // bite range of 0.45 + 0.26 + 0.25 = 0.96 m.
-                        if (Vector3.Distance(targetItem.midPoint, erb.transform.position + Vector3.down * (0.5f - H * 0.5f))
+                        if (Vector3.Distance(targetItem.midPoint, erb.transform.position + Vector3.down * (PrefabBuilder.RigidbodyHeight - H * 0.5f))
                             < 0.45f + 0.26f * H + 0.25f && attackCooldown <= 0 && !keyHeld) Bite(targetItem);
                     }
                     else if (ValidPlayer(targetPlayer) && !Track(targetPlayer))
@@ -351,8 +351,8 @@ namespace Matriochka
                         if (dist < 0.35f + 0.26f * H + 0.35f && reach && attackCooldown <= 0 && !keyHeld) SetState(State.Attack);
                         // A player within 3 m who cannot be struck for 3 s in a row is ignored for
                         // 8 s.
-                        if (dist < 3f && !reach) unreachT += dt; else unreachT = 0f;
-                        if (unreachT > 3f)
+                        if (dist < Reach.UnreachableNear && !reach) unreachT += dt; else unreachT = 0f;
+                        if (unreachT > Reach.UnreachableTime)
                         {
                             unreachT = 0f;
                             ignorePlayer = targetPlayer;
@@ -756,7 +756,7 @@ namespace Matriochka
             Plugin.Log.LogInfo($"[Matriochka] Split: size {old} -> 2 x size {s}");
 
             float oldH = Plugin.Heights[old];
-            Vector3 body = pos + Vector3.down * 0.5f;
+            Vector3 body = pos + Vector3.down * PrefabBuilder.RigidbodyHeight;
             // Example: oldH = 1 puts the child 0.6 m to the side of the feet.
             Vector3 at = body + side * (0.3f * oldH + 0.3f);
             // The point is snapped to the navmesh within 1.5 m, or falls back to the parent's
@@ -841,7 +841,7 @@ namespace Matriochka
             if (PrefabBuilder.TopMesh == null) return;
 
             float oldH = Plugin.Heights[Mathf.Clamp(oldSize, 0, 2)];
-            Vector3 feet = bodyPos + Vector3.down * 0.5f;
+            Vector3 feet = bodyPos + Vector3.down * PrefabBuilder.RigidbodyHeight;
             Quaternion rot = Quaternion.Euler(0, yaw, 0);
 
             MatShell.Create(PrefabBuilder.BottomMesh, PrefabBuilder.BottomMats, feet, rot, oldH,
@@ -850,7 +850,7 @@ namespace Matriochka
             // The top flies backward at 1.4 and upward at 3.2 with a random side drift. The bottom
             // stays at the feet.
             Vector3 vel = rot * new Vector3(UnityEngine.Random.Range(-0.6f, 0.6f), 0f, -1f) * 1.4f + Vector3.up * 3.2f;
-            MatShell.Create(PrefabBuilder.TopMesh, PrefabBuilder.TopMats, feet + Vector3.up * (0.52f * oldH), rot, oldH,
+            MatShell.Create(PrefabBuilder.TopMesh, PrefabBuilder.TopMats, feet + Vector3.up * (ModelLayout.Split * oldH), rot, oldH,
                             vel, new Vector3(-260f, UnityEngine.Random.Range(-90f, 90f), 0f));
         }
 
@@ -1190,7 +1190,7 @@ namespace Matriochka
             roll = Damp(roll, targetRoll, 14f, dt);
             pitch = Damp(pitch, targetPitch, 14f, dt);
             model.localRotation = Quaternion.Euler(pitch, 0, roll);
-            model.localPosition = new Vector3(0, -0.5f + bob + z, 0);
+            model.localPosition = new Vector3(0, -PrefabBuilder.RigidbodyHeight + bob + z, 0);
             Transform top = parts["top"];
             top.localPosition = restPos["top"] + new Vector3(0, y, 0);
             top.localRotation = Quaternion.Euler(tilt, 0, 0);

@@ -30,9 +30,9 @@ public class MatShell : MonoBehaviour
         shell.vel = vel;
         shell.spin = spin;
         shell.scale = scale;
-        // A falling shell starts at the split height (0.52, as ModelLayout.Split) above its floor;
+        // A falling shell starts at the split height (ModelLayout.Split, 0.52) above its floor;
         // at scale 2 spawned at y 3, it lands near y 1.96. A still shell is already on the floor.
-        shell.floorY = pos.y - (vel == Vector3.zero ? 0.0f : 0.52f * scale);
+        shell.floorY = pos.y - (vel == Vector3.zero ? 0.0f : ModelLayout.Split * scale);
         // A shell made with zero velocity never falls; it only waits and shrinks.
         shell.resting = vel == Vector3.zero;
     }

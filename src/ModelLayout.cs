@@ -22,7 +22,7 @@ internal static class ModelLayout
     public static readonly Vector3[] Pivots =
     {
         new Vector3(0.0f, 0.0f, 0.0f), //base
-        new Vector3(0.0f, 0.52f, 0.0f), //top half: above the split
+        new Vector3(0.0f, Split, 0.0f), //top half: above the split
         new Vector3(0.0f, 0.785f, 0.0f), //faces
         new Vector3(0.0f, 0.785f, 0.0f),
         new Vector3(0.0f, 0.785f, 0.0f),
