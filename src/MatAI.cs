@@ -1125,7 +1125,7 @@ namespace Matriochka
             bodySpeed = Damp(bodySpeed, move / dt, 8f, dt);
 
             float h = H;
-            float mv = Mathf.Clamp01(bodySpeed / (Plugin.CfgSpeed[size].Value * RunDownPause + 0.1f));
+            float mv = Mathf.Clamp01(bodySpeed / (Plugin.CfgSpeed[size].Value * 0.6f + 0.1f));
             // The phase advances π every 0.45 h metres, so the sway changes side once per roll
             // tick.
             phase += move / (0.45f * h) * Mathf.PI;

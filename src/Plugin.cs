@@ -26,8 +26,7 @@ public class Plugin : BaseUnityPlugin
     public const string VERSION = "1.1.1";
 
     /// <summary>
-    /// Spacing between a spawn point and every active player. Also the default for SmallItemRange
-    /// and the medium doll's spring.
+    /// Spacing between a spawn point and every active player.
     /// </summary>
     internal const float MinPlayerDistance = 15f;
 
@@ -137,7 +136,7 @@ public class Plugin : BaseUnityPlugin
             new ConfigDescription("Like the vanilla monsters, a doll does not know where a hidden player is: unseen this long (s), it goes to where it last saw them...", new AcceptableValueRange<float>(1f, 60f)));
         CfgSearch = Config.Bind("Hunt", "SearchTime", 6f,
             new ConfigDescription("...and gives up on arriving there, or after searching this much longer (s).", new AcceptableValueRange<float>(0f, 60f)));
-        CfgItemRange = Config.Bind("Division", "SmallItemRange", MinPlayerDistance,
+        CfgItemRange = Config.Bind("Division", "SmallItemRange", 15f,
             new ConfigDescription("Small dolls go for valuables within this range first (each hit breaks a little of the item).", new AcceptableValueRange<float>(1f, 60f)));
 
         CfgImpactMass = Config.Bind("Counterplay", "HeavyImpactMinMass", 3f,
@@ -149,7 +148,7 @@ public class Plugin : BaseUnityPlugin
 
         CfgWindUp = Config.Bind("WindUp", "Enabled", true,
             "Its spring runs down: it slows, stops, then rewinds itself standing still. Players can grab its key with the beam to unwind it and keep it from rewinding.");
-        float[] springDefaults = { 20f, MinPlayerDistance, 10f };
+        float[] springDefaults = { 20f, 15f, 10f };
         for (int i = 0; i < 3; i++)
         {
             CfgSpring[i] = Config.Bind("WindUp", names[i] + "Spring", springDefaults[i],
