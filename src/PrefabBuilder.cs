@@ -200,8 +200,8 @@ internal static class PrefabBuilder
                 Sounds.Death = bang.soundDeathSFX;
                 Sounds.Break = bang.soundImpactLight;
             }
-            var rugrat = AnimOf<EnemyBowtieAnim>("Enemies/Enemy - Bowtie");
-            if (rugrat) Sounds.DeathSpark = rugrat.despawnSparkSound;
+            var bowtie = AnimOf<EnemyBowtieAnim>("Enemies/Enemy - Bowtie");
+            if (bowtie) Sounds.DeathSpark = bowtie.despawnSparkSound;
             var beamer = AnimOf<EnemyBeamerAnim>("Enemies/Enemy - Beamer");
             if (beamer) { Sounds.Stun = beamer.soundStunIntro; Sounds.StunOutro = beamer.soundStunOutro; }
         }
