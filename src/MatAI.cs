@@ -805,7 +805,7 @@ namespace Matriochka
             {
                 // The skip flag is set again so the child's OnSpawn does not teleport it away from
                 // the split point.
-                MatAI.SkipTeleportUntil = Time.time + 5f;
+                SkipTeleportUntil = Time.time + 5f;
                 ep.Spawn();
             }
             if (child.enemy) child.enemy.EnemyTeleported(pos);
@@ -1018,7 +1018,7 @@ namespace Matriochka
             if (!isChild)
             {
                 // A fresh main doll: new family, back to the largest size.
-                familyId = photonView.ViewID * 100 + ( ++spawnCount % 100 );
+                familyId = photonView.ViewID * 100 + (++spawnCount % 100);
                 if (health) health.spawnValuable = baseSpawnValuable;
                 ApplySize(0);
                 if (MP) photonView.RPC("MatSizeRPC", RpcTarget.Others, 0, false, false, 0);
@@ -1141,7 +1141,7 @@ namespace Matriochka
 
             float targetRoll = 13f * mv * Mathf.Sin(phase);
             float targetPitch = 6f * mv;
-            float z = 0f, y = 0f, tilt = 0f;                     // top-shell lift and tilt (Opening)
+            float y = 0f, tilt = 0f;                             // top-shell lift and tilt (Opening)
             float bob = 0.03f * h * mv * Mathf.Abs(Mathf.Sin(phase));
 
             switch (state)
@@ -1190,7 +1190,7 @@ namespace Matriochka
             roll = Damp(roll, targetRoll, 14f, dt);
             pitch = Damp(pitch, targetPitch, 14f, dt);
             model.localRotation = Quaternion.Euler(pitch, 0, roll);
-            model.localPosition = new Vector3(0, -PrefabBuilder.RigidbodyHeight + bob + z, 0);
+            model.localPosition = new Vector3(0, -PrefabBuilder.RigidbodyHeight + bob, 0);
             Transform top = parts["top"];
             top.localPosition = restPos["top"] + new Vector3(0, y, 0);
             top.localRotation = Quaternion.Euler(tilt, 0, 0);

@@ -17,7 +17,6 @@ public class MatImpact : MonoBehaviour
     }
 
     private void OnCollisionEnter(Collision c)
-
     {
         // Only the master client or singleplayer judges hits, so a crash is handled once and not
         // again on each client.

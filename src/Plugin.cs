@@ -297,7 +297,7 @@ public class Plugin : BaseUnityPlugin
     }
 
     // A level path point at least 'minD' m away (and at least MinPlayerDistance from anyone), outside the truck.
-    internal static bool TryQuietPoint(Vector3 @from, float minD, float maxD, out Vector3 pos)
+    internal static bool TryQuietPoint(Vector3 from, float minD, float maxD, out Vector3 pos)
     {
         pos = Vector3.zero;
         List<LevelPoint> points = LevelGenerator.Instance ? LevelGenerator.Instance.LevelPathPoints : null;
@@ -342,11 +342,11 @@ public class Plugin : BaseUnityPlugin
                 Log.LogInfo("[Debug] Spawn key only works inside a level.");
                 return;
             }
-            Transform ptr = PlayerAvatar.instance.transform;
+            Transform player = PlayerAvatar.instance.transform;
             // Flattened to the horizontal so the point stays at floor height when looking up or
             // down. 4 m ahead plus 0.2 m up.
-            Vector3 forward = Vector3.ProjectOnPlane(ptr.forward, Vector3.up).normalized;
-            Vector3 point = ptr.position + forward * 4f + Vector3.up * 0.2f;
+            Vector3 forward = Vector3.ProjectOnPlane(player.forward, Vector3.up).normalized;
+            Vector3 point = player.position + forward * 4f + Vector3.up * 0.2f;
             MatAI existing = MatAI.Existing();
             if (existing != null)
             {
