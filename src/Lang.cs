@@ -76,10 +76,9 @@ namespace Matriochka
         // The current language's translation, falling back to the English entry for anything not translated (never the raw language code).
         internal static string Pick(Dictionary<string, string> t)
         {
-            string v;
             // Every table passed here must have an "en" entry; without it the fallback lookup
             // throws KeyNotFoundException.
-            return t.TryGetValue(Code, out v) && !string.IsNullOrEmpty(v) ? v : t["en"];
+            return t.TryGetValue(Code, out string v) && !string.IsNullOrEmpty(v) ? v : t["en"];
         }
 
         // The display name in the player's language.
@@ -95,7 +94,8 @@ namespace Matriochka
             try
             {
                 var n = Name;
-                foreach (var a in MatAI.All) if (a)
+                foreach (var a in MatAI.All)
+                    if (a)
                     {
                         var parent = a.GetComponentInParent<EnemyParent>(true);
                         // Compared first so an unchanged name is not rewritten every tick.

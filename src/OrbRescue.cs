@@ -80,8 +80,7 @@ internal class OrbRescue : MonoBehaviour
         {
             timer = CheckEvery;
             var was = overVoid;
-            Vector3 walkable;
-            if (OverFloor(pos, out walkable))
+            if (OverFloor(pos, out var walkable))
             {
                 safeFloor = walkable;
                 haveSafe = true;
@@ -122,8 +121,8 @@ internal class OrbRescue : MonoBehaviour
         floor = p;
         if (!NavMesh.SamplePosition(p, out var hit, 2.5f, NavMesh.AllAreas)) return false;
         var delta = hit.position - p;
-        // "is var _" is always true; it only sets floor, and only after the distance checks pass.
-        return new Vector2(delta.x, delta.z).magnitude <= 0.75f && delta.y <= 0.5f && delta.y >= -2.5f &&
-               (floor = hit.position) is var _;
+        var near = new Vector2(delta.x, delta.z).magnitude <= 0.75f && delta.y <= 0.5f && delta.y >= -2.5f;
+        if (near) floor = hit.position;
+        return near;
     }
 }
