@@ -7,7 +7,7 @@ namespace Matriochka;
 //parent: name of the piece it is attached to: empty = the root piece
 internal static class ModelLayout
 {
-    public const float Split = 0.52f; //= the height where the two halves meet
+    public const float Split = 0.52f; //the height where the two halves meet
     public const float RadiusMax = 0.268f;
 
     public static readonly string[] Parts =     {"bottom", "top",  "face0", "face1", "face2", "key"};
